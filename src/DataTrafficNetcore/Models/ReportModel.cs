@@ -1,0 +1,29 @@
+namespace DataTrafficNetcore.Models
+{
+    public class ReportModel
+    {
+        public string Title { get; set; } = "";
+        public string[] Headers { get; set; }
+        public ReportItem[] Items { get; set; }         
+
+        }
+
+    public class ReportItem
+    {
+        public string caption { get; set; } = "";
+        public string[] values { get; set; }
+
+        public ReportItem(string сaption, string valIn, string valOut)
+        {
+            this.caption = сaption;
+            values = new string[] { valIn, valOut };
+        }
+    }
+
+    public class ReportPathItem
+    {
+        public DateTime date { get; set; } = DateTime.Now;
+        public string path { get; set; } = "";
+    }
+
+}
