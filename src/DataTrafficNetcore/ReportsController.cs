@@ -75,9 +75,13 @@ namespace DataTrafficNetcore
                 var filelist = new List<ReportPathItem>();
                 foreach (string fileName in fileentries)
                 {
+                    if (!DateTime.TryParseExact(Path.GetFileNameWithoutExtension(fileName), "yyyy-M-d", CultureInfo.InvariantCulture, DateTimeStyles.None, out var fileDate))
+                    {
+                        continue; // не файл данных за день
+                    }
                     filelist.Add( new ReportPathItem()
                     {
-                        date = DateTime.ParseExact(Path.GetFileNameWithoutExtension(fileName), "yyyy-M-d", CultureInfo.InvariantCulture),
+                        date = fileDate,
                         path = fileName
                     });
                 }
@@ -93,7 +97,7 @@ namespace DataTrafficNetcore
                     var outs = alltext.IndexOf(cOut, 0) + cOut.Length;
                     var time = alltext.IndexOf(cTime, 0) + cTime.Length;
 
-                    for (; (ins > cIn.Length) || (outs > cOut.Length) || (time > cTime.Length);
+                    for (; (ins >= cIn.Length) && (outs >= cOut.Length) && (time >= cTime.Length);
                         ins = alltext.IndexOf(cIn, ins) + cIn.Length,
                         outs = alltext.IndexOf(cOut, outs) + cOut.Length,
                         time = alltext.IndexOf(cTime, time) + cTime.Length)

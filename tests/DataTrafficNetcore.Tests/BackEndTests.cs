@@ -84,10 +84,11 @@ public class BackEndTests
     public async Task TreeSavedIsReadBack()
     {
         using var server = await new Server().Ready();
-        Assert.Equal("OK", await server.Post("/api/Tree", new[] { new { name = "Hall", sn = "SN1" } }));
+        Assert.Equal("OK", await server.Post("/api/Tree", new[] { new { name = "Hall", sn = "SN1", guid = "g-1" } }));
         var item = Assert.Single((await server.Get("/api/Tree")).EnumerateArray());
         Assert.Equal("Hall", item.GetProperty("name").GetString());
         Assert.Equal("SN1", item.GetProperty("sn").GetString());
+        Assert.Equal("g-1", item.GetProperty("guid").GetString());
     }
 
     [Fact]
@@ -98,7 +99,9 @@ public class BackEndTests
             $"\"StartTime\" : \"{time}\",\n\"EnteredSubtotal\" : {entered},\n\"ExitedSubtotal\" : {exited},\n";
         File.WriteAllText(Path.Combine(data, "2026-3-4.json"), Record("2026-03-04 10:00:00", 1, 1));
         File.WriteAllText(Path.Combine(data, "2026-3-5.json"), Record("2026-03-05 08:00:00", 2, 2)
-            + Record("2026-03-05 10:30:00", 3, 4) + Record("2026-03-05 12:15:00", 5, 6) + Record("2026-03-05 19:00:00", 7, 7));
+            + Record("2026-03-05 10:30:00", 3, 4) + Record("2026-03-05 12:15:00", 5, 6) + Record("2026-03-05 19:00:00", 7, 7)
+            + "\"StartTime\" : \"2026-03-05 19:10:00\",\n\"EnteredSubtotal\" : 9,\n"); // a record still being written
+        File.WriteAllText(Path.Combine(data, "notes.txt"), "not a day's data");
         File.WriteAllText(Path.Combine(data, "2026-3-6.json"), Record("2026-03-06 10:00:00", 8, 8));
 
         using var server = await new Server().Ready();

@@ -30,7 +30,8 @@ namespace DataTrafficNetcore.Controllers
                 list.Add(new ObjectModel()
                 {
                     name = item.name,
-                    sn = item.sn
+                    sn = item.sn,
+                    guid = item.guid
                 });
             }
             Save<ObjectModel>(list, Dirname, Filename);
