@@ -13,9 +13,9 @@ namespace DataTrafficNetcore.Models
         public string caption { get; set; } = "";
         public string[] values { get; set; }
 
-        public ReportItem(string сaption, string valIn, string valOut)
+        public ReportItem(string caption, string valIn, string valOut)
         {
-            this.caption = сaption;
+            this.caption = caption;
             values = new string[] { valIn, valOut };
         }
     }
