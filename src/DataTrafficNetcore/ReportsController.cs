@@ -16,17 +16,17 @@ namespace DataTrafficNetcore
         const string cOut = "\"ExitedSubtotal\" : ";
         const string cTime = "\"StartTime\" : \"";
 
-        private TimeSpan startTime = new TimeSpan(0);
-        private TimeSpan finishTime = new TimeSpan(0);
+        private TimeSpan startTime = TimeSpan.Zero;
+        private TimeSpan finishTime = TimeSpan.Zero;
 
         static long DateToPosix(DateTime date)
         {
-            return (long)(date - new DateTime(1970, 1, 1)).TotalSeconds;
+            return (long)(date - DateTime.UnixEpoch).TotalSeconds;
         }
 
         static DateTime PosixToDate(long posix)
         {
-            return new DateTime(1970, 1, 1).AddSeconds(posix);
+            return DateTime.UnixEpoch.AddSeconds(posix);
         }
 
 
@@ -55,9 +55,7 @@ namespace DataTrafficNetcore
                 }
 
 
-                var reqd = PosixToDate(date);
-
-                var reqdate = reqd.Date;
+                var reqdate = PosixToDate(date).Date;
                 var items = new List<ReportItem>();
 
                 Directory.CreateDirectory(Path.Combine(rootDir, "Data"));
@@ -144,13 +142,12 @@ namespace DataTrafficNetcore
             }
             catch (Exception re)
             {
-                var res = new ReportModel()
+                return new ReportModel()
                 {
                     Title = "Error: " + re.Message,
                     Headers = Array.Empty<string>(),
                     Items = Array.Empty<ReportItem>()
                 };
-                return res;
             }
         } // GetReport
     }
